@@ -90,7 +90,7 @@ namespace SqlServerStandIn
                                 default: throw new NotSupportedException("TDS packet type " + type);
                             }
                         }
-                        catch (Exception e) when (e is SqliteException || e is NotSupportedException)
+                        catch (Exception e)
                         {
                             reply.SetLength(0);
                             Error(w, e.Message);
@@ -291,7 +291,10 @@ namespace SqlServerStandIn
             var request = BitConverter.ToUInt16(message, Headers(message));
             var sql = request == 5 ? "BEGIN" : request == 7 ? "COMMIT" : request == 8 ? "ROLLBACK" : null;
             if (sql == null) throw new NotSupportedException("transaction request " + request);
-            new SqliteCommand(sql, db).ExecuteNonQuery();
+            using (var cmd = new SqliteCommand(sql, db))
+            {
+                cmd.ExecuteNonQuery();
+            }
             // A commit or rollback names its transaction in the descriptor header that ALL_HEADERS opens with.
             var descriptor = request == 5 ? BitConverter.GetBytes(Interlocked.Increment(ref _transactionCount)) : message[10..18];
             EnvChange(w, (byte)(request == 5 ? 8 : request == 7 ? 9 : 10), b =>

@@ -23,7 +23,11 @@ namespace despatcherLocationPatch.Tests
 
         public string DatabaseFile => Path.Combine(Folder, "despatcher.db");
 
-        public void Dispose() => Server.Dispose();
+        public void Dispose()
+        {
+            Server.Dispose();
+            Directory.Delete(Folder, true);
+        }
 
         /// <summary>
         /// Another alias comes first in IDAPI32.CFG, so only the configured one may be taken.
