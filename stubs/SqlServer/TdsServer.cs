@@ -84,7 +84,7 @@ namespace SqlServerStandIn
                             {
                                 case 18: Prelogin(w); break;
                                 case 16: Login(w, message); break;
-                                case 1: Execute(w, db, Encoding.Unicode.GetString(message, Headers(message), message.Length - Headers(message)), new List<(string, object)>()); break;
+                                case 1: Execute(w, db, Encoding.Unicode.GetString(message[Headers(message)..]), new List<(string, object)>()); break;
                                 case 3: Rpc(w, db, message); break;
                                 case 14: Transaction(w, db, message); break;
                                 default: throw new NotSupportedException("TDS packet type " + type);
@@ -289,20 +289,28 @@ namespace SqlServerStandIn
         private void Transaction(BinaryWriter w, SqliteConnection db, byte[] message)
         {
             var request = BitConverter.ToUInt16(message, Headers(message));
-            var sql = request == 5 ? "BEGIN" : request == 7 ? "COMMIT" : request == 8 ? "ROLLBACK" : null;
-            if (sql == null) throw new NotSupportedException("transaction request " + request);
+            var (sql, envChangeType) = request switch
+            {
+                5 => ("BEGIN", (byte)8),
+                7 => ("COMMIT", (byte)9),
+                8 => ("ROLLBACK", (byte)10),
+                _ => throw new NotSupportedException("transaction request " + request)
+            };
             using (var cmd = new SqliteCommand(sql, db))
             {
                 cmd.ExecuteNonQuery();
             }
-            // A commit or rollback names its transaction in the descriptor header that ALL_HEADERS opens with.
-            var descriptor = request == 5 ? BitConverter.GetBytes(Interlocked.Increment(ref _transactionCount)) : message[10..18];
-            EnvChange(w, (byte)(request == 5 ? 8 : request == 7 ? 9 : 10), b =>
+            // A begin gets a new descriptor as its new value; a commit or rollback gives back, as its old value,
+            // the one named in the descriptor header that ALL_HEADERS opens with.
+            var begin = request == 5;
+            var descriptor = begin ? BitConverter.GetBytes(Interlocked.Increment(ref _transactionCount)) : message[10..18];
+            EnvChange(w, envChangeType, b =>
             {
-                b.Write((byte)(request == 5 ? 8 : 0));
-                if (request == 5) b.Write(descriptor);
-                b.Write((byte)(request == 5 ? 0 : 8));
-                if (request != 5) b.Write(descriptor);
+                foreach (var value in begin ? new[] { descriptor, Array.Empty<byte>() } : new[] { Array.Empty<byte>(), descriptor })
+                {
+                    b.Write((byte)value.Length);
+                    b.Write(value);
+                }
             });
             Done(w, 0, 0, 0);
         }
