@@ -92,10 +92,11 @@ namespace despatcherLocationPatch
         public void InsertLocations(System.Collections.Generic.List<LocationDetail> locations)
         {
 
-            // This connection is separate from the one opened by Open, so a transaction begun
-            // there can't be used here; the commands need the transaction to be null.
-            using (var conn = new SqlConnection(ConnectionString))
+            // A transaction begun by BeginADOTransaction runs on the connection opened by Open;
+            // without one the commands run on a connection of their own.
+            using (var ownConnection = _internalADOTransaction == null ? new SqlConnection(ConnectionString) : null)
             {
+                var conn = ownConnection ?? _internalConnection;
 
                 var strSql = "DELETE FROM LOC";
 

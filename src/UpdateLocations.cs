@@ -42,15 +42,24 @@ namespace despatcherLocationPatch
 
                 // Any exception from the insert, not only a connection failure, is reported as a
                 // connection problem.
+                // One transaction covers the delete and the inserts; closing before the commit rolls
+                // it back, so a failed update leaves LOC as it was.
                 try
                 {
+                    da.Open();
+                    da.BeginADOTransaction();
                     da.InsertLocations(locations);
+                    da.CommitADOTransaction();
                 }
                 catch (Exception)
                 {
                     Console.WriteLine("There was a problem connecting to the database!!");
                     Console.WriteLine("Update failed!! Press any key to exit.");
                     return;
+                }
+                finally
+                {
+                    da.Close();
                 }
 
                 Console.WriteLine("Update was successful! Press any key to exit.");
@@ -166,9 +175,9 @@ namespace despatcherLocationPatch
                         int frame = sr.Read();
                         string buffer = string.Empty;
 
-                        // The loop tests EndOfStream before processing the character already read,
-                        // so a final token with no trailing boundary is never handled.
-                        while (!sr.EndOfStream)
+                        // The loop runs until Read returns -1, so a boundary in the last byte is
+                        // handled too; a final token with no trailing boundary is not.
+                        while (frame != -1)
                         {
                             if (frame == 0)
                             {

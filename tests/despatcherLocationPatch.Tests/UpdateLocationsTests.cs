@@ -66,12 +66,28 @@ namespace despatcherLocationPatch.Tests
         }
 
         [Fact]
-        public void UpdateWithoutTheLocTableReportsADatabaseProblem()
+        public void FailedUpdateReportsADatabaseProblemAndKeepsLoc()
         {
+            using (new TestDatabase(withLocTable: false))
+            {
+                Assert.Contains("There was a problem connecting to the database!!",
+                    TestDatabase.ConsoleOutput(() => new UpdateLocations().Update()));
+            }
+
+            // LOCATION too short for "RICHMOND (NSW)", so the second insert fails after SYDNEY went in.
             using var database = new TestDatabase(withLocTable: false);
+            database.Server.RunScript("CREATE TABLE LOC (LOCATION VARCHAR(12) CHECK (length(LOCATION) <= 12), POSTCODE VARCHAR(4), " +
+                "STATE VARCHAR(1), NEARESTDEPOT VARCHAR(3), SERVICINGCITY VARCHAR(3), DIRECTZONE VARCHAR(3), ONFORWARDINGZONE VARCHAR(3), " +
+                "ALTCITY VARCHAR(3), ALTONFORWARDINGZONE VARCHAR(3), ALTSTATECODES VARCHAR(7)); " +
+                "INSERT INTO LOC (LOCATION, POSTCODE) VALUES ('STALE', '9999')");
 
             Assert.Contains("There was a problem connecting to the database!!",
                 TestDatabase.ConsoleOutput(() => new UpdateLocations().Update()));
+
+            using var db = new SqliteConnection("Data Source=" + database.DatabaseFile + ";Pooling=False");
+            using var cmd = new SqliteCommand("SELECT group_concat(LOCATION) FROM LOC", db);
+            db.Open();
+            Assert.Equal("STALE", cmd.ExecuteScalar());
         }
     }
 }
