@@ -76,9 +76,8 @@ namespace despatcherLocationPatch.Tests
 
             // LOCATION too short for "RICHMOND (NSW)", so the second insert fails after SYDNEY went in.
             using var database = new TestDatabase(withLocTable: false);
-            database.Server.RunScript("CREATE TABLE LOC (LOCATION VARCHAR(12) CHECK (length(LOCATION) <= 12), POSTCODE VARCHAR(4), " +
-                "STATE VARCHAR(1), NEARESTDEPOT VARCHAR(3), SERVICINGCITY VARCHAR(3), DIRECTZONE VARCHAR(3), ONFORWARDINGZONE VARCHAR(3), " +
-                "ALTCITY VARCHAR(3), ALTONFORWARDINGZONE VARCHAR(3), ALTSTATECODES VARCHAR(7)); " +
+            database.Server.RunScript(File.ReadAllText(Path.Combine(System.AppContext.BaseDirectory, "LOC.sql"))
+                .Replace("VARCHAR(40)", "VARCHAR(12) CHECK (length(LOCATION) <= 12)") +
                 "INSERT INTO LOC (LOCATION, POSTCODE) VALUES ('STALE', '9999')");
 
             Assert.Contains("There was a problem connecting to the database!!",
