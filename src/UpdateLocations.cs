@@ -158,72 +158,72 @@ namespace despatcherLocationPatch
                 if (File.Exists(idapiPath))
                 {
                     bool commaFound = false;
-                    bool aliasFound = false;
+                    bool boundaryFound = false;
                     bool dataBaseFoundIndicator1 = false;
-                    bool serverFound = false;
+                    bool valueBoundaryFound = false;
                     bool dataBaseFoundKey = false;
                     bool dataBaseFoundValue = false;
-                    bool db2ServerStart = false;
-                    bool db2DatabaseStart = false;
-                    string db2Database = string.Empty;
-                    string db2Server = string.Empty;
+                    bool serverNameStart = false;
+                    bool databaseNameStart = false;
+                    string databaseName = string.Empty;
+                    string serverName = string.Empty;
 
                     using (StreamReader sr = new StreamReader(idapiPath))
                     {
                         // Parsing walks the file one character at a time; control bytes 0 to 4 end
                         // a token, and every other character is appended to buffer.
-                        int frame = sr.Read();
+                        int character = sr.Read();
                         string buffer = string.Empty;
 
                         // The loop runs until Read returns -1, so a boundary in the last byte is
                         // handled too; a final token with no trailing boundary is not.
-                        while (frame != -1)
+                        while (character != -1)
                         {
-                            if (frame == 0)
+                            if (character == 0)
                             {
                                 commaFound = true;
-                                aliasFound = true;
+                                boundaryFound = true;
                             }
 
-                            if (frame == 1)
+                            if (character == 1)
                             {
-                                aliasFound = true;
+                                boundaryFound = true;
                             }
 
-                            if (frame == 2)
+                            if (character == 2)
                             {
-                                aliasFound = true;
+                                boundaryFound = true;
                             }
 
-                            if (frame == 3)
+                            if (character == 3)
                             {
                                 dataBaseFoundIndicator1 = true;
-                                aliasFound = true;
+                                boundaryFound = true;
                             }
 
-                            if (frame == 4)
+                            if (character == 4)
                             {
-                                serverFound = true;
-                                aliasFound = true;
+                                valueBoundaryFound = true;
+                                boundaryFound = true;
                             }
 
                             // On a token boundary the collected buffer is checked against each
                             // state below and then cleared, so each token is tested exactly once.
-                            if (aliasFound)
+                            if (boundaryFound)
                             {
-                                aliasFound = false;
+                                boundaryFound = false;
 
-                                if (db2ServerStart)
+                                if (serverNameStart)
                                 {
-                                    if (serverFound && string.IsNullOrEmpty(db2Server))
+                                    if (valueBoundaryFound && string.IsNullOrEmpty(serverName))
                                     {
                                         // A byte 3 boundary reached while waiting for a value
                                         // stops the wait without capturing anything; the field
                                         // stays empty.
                                         if (dataBaseFoundIndicator1)
                                         {
-                                            serverFound = false;
-                                            db2ServerStart = false;
+                                            valueBoundaryFound = false;
+                                            serverNameStart = false;
                                         }
 
                                         // The first non-empty token after the key, ended by a byte
@@ -231,9 +231,9 @@ namespace despatcherLocationPatch
                                         // overwritten.
                                         if (!string.IsNullOrEmpty(buffer))
                                         {
-                                            db2Server = buffer;
-                                            db2ServerStart = false;
-                                            serverFound = false;
+                                            serverName = buffer;
+                                            serverNameStart = false;
+                                            valueBoundaryFound = false;
                                         }
                                     }
                                 }
@@ -241,33 +241,33 @@ namespace despatcherLocationPatch
                                 // SERVER NAME and DATABASE NAME are recognised only after the
                                 // configured alias has matched, so settings under other aliases
                                 // are skipped.
-                                if (dataBaseFoundValue && !db2ServerStart && buffer == "SERVER NAME")
+                                if (dataBaseFoundValue && !serverNameStart && buffer == "SERVER NAME")
                                 {
-                                    db2ServerStart = true;
+                                    serverNameStart = true;
                                 }
 
-                                if (db2DatabaseStart)
+                                if (databaseNameStart)
                                 {
-                                    if (serverFound && string.IsNullOrEmpty(db2Database))
+                                    if (valueBoundaryFound && string.IsNullOrEmpty(databaseName))
                                     {
                                         if (dataBaseFoundIndicator1)
                                         {
-                                            serverFound = false;
-                                            db2DatabaseStart = false;
+                                            valueBoundaryFound = false;
+                                            databaseNameStart = false;
                                         }
 
                                         if (!string.IsNullOrEmpty(buffer))
                                         {
-                                            db2Database = buffer;
-                                            db2DatabaseStart = false;
-                                            serverFound = false;
+                                            databaseName = buffer;
+                                            databaseNameStart = false;
+                                            valueBoundaryFound = false;
                                         }
                                     }
                                 }
 
-                                if (dataBaseFoundValue && !db2DatabaseStart && buffer == "DATABASE NAME")
+                                if (dataBaseFoundValue && !databaseNameStart && buffer == "DATABASE NAME")
                                 {
-                                    db2DatabaseStart = true;
+                                    databaseNameStart = true;
                                 }
 
                                 // The alias match only counts after a DATABASES token, and it
@@ -280,7 +280,7 @@ namespace despatcherLocationPatch
 
                                 // Reading stops as soon as both server and database are known, so
                                 // later aliases cannot replace them.
-                                if (dataBaseFoundKey && !string.IsNullOrEmpty(db2Database) && !string.IsNullOrEmpty(db2Server))
+                                if (dataBaseFoundKey && !string.IsNullOrEmpty(databaseName) && !string.IsNullOrEmpty(serverName))
                                 {
                                     break;
                                 }
@@ -302,10 +302,10 @@ namespace despatcherLocationPatch
                             }
                             else
                             {
-                                buffer += (char)frame;
+                                buffer += (char)character;
                             }
 
-                            frame = sr.Read();
+                            character = sr.Read();
                         }
                     }
                            
@@ -314,8 +314,8 @@ namespace despatcherLocationPatch
                                 CustomConnectionString cstr = new CustomConnectionString
                                 {
                                     LocalServer = false,
-                                    SqlServer = db2Server,
-                                    DatabaseName = db2Database,
+                                    SqlServer = serverName,
+                                    DatabaseName = databaseName,
                                     WindowsAuthentication = false,
                                     SqlUsername = "<DB_USERNAME>",
                                     SqlPassword = "<DB_PASSWORD>"
