@@ -16,10 +16,15 @@ namespace despatcherLocationPatch.Tests
         public TestDatabase(bool withLocTable = true)
         {
             Server = new TdsServer(0, DatabaseFile);
-            if (withLocTable) Server.RunScript(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "LOC.sql")));
+            if (withLocTable) Server.RunScript(LocScript);
             Server.Start();
             WriteSettings(Folder, "127.0.0.1," + Server.Port);
         }
+
+        /// <summary>
+        /// sql/LOC.sql, copied beside the tests.
+        /// </summary>
+        public static string LocScript => File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "LOC.sql"));
 
         public string DatabaseFile => Path.Combine(Folder, "despatcher.db");
 

@@ -76,8 +76,7 @@ namespace despatcherLocationPatch.Tests
 
             // LOCATION too short for "RICHMOND (NSW)", so the second insert fails after SYDNEY went in.
             using var database = new TestDatabase(withLocTable: false);
-            database.Server.RunScript(File.ReadAllText(Path.Combine(System.AppContext.BaseDirectory, "LOC.sql"))
-                .Replace("VARCHAR(40)", "VARCHAR(12) CHECK (length(LOCATION) <= 12)") +
+            database.Server.RunScript(TestDatabase.LocScript.Replace("VARCHAR(40)", "VARCHAR(12) CHECK (length(LOCATION) <= 12)") +
                 "INSERT INTO LOC (LOCATION, POSTCODE) VALUES ('STALE', '9999')");
 
             Assert.Contains("There was a problem connecting to the database!!",
